@@ -66,6 +66,10 @@ namespace TriangleDotaInstaller
             finally { Marshal.ReleaseComObject(dialog); }
         }
 
+        // The shell's FileOpenDialog coclass; new-ing it creates the COM object.
+        [ComImport, Guid("DC1C5A9C-E88A-4DDE-A5A1-60F82A20AEF7")]
+        class FileOpenDialogRcw { }
+
         /// <summary>
         /// COM calls go by vtable slot: the methods must stay in exactly this order, and none may
         /// be removed even if unused.

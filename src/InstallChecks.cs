@@ -42,6 +42,8 @@ namespace TriangleDotaInstaller
         }
     }
 
+    internal enum IssueLevel { Error, Warning, Info }
+
     internal sealed class Issue
     {
         public IssueLevel Level { get; }
