@@ -69,7 +69,6 @@ namespace TriangleDotaInstaller
         {
             FolderBox.IsEnabled = BrowseButton.IsEnabled = SubfolderBox.IsEnabled = ShortcutBox.IsEnabled = enabled;
             InstallButton.IsEnabled = false;
-            if (enabled) Recheck();
         }
 
         void OnInputChanged(object sender, RoutedEventArgs e) => Recheck();
@@ -86,8 +85,10 @@ namespace TriangleDotaInstaller
         async void OnInstall(object sender, RoutedEventArgs e)
         {
             SetInputsEnabled(false);
-            // The disk or the running game may have changed since the shown check.
+            // The disk or the running game may have changed since the shown check; one still under way is dropped.
+            checkNumber++;
             Show(await CheckAsync());
+            // The plan just shown stays: its install button is off, and it needs no second check.
             if (!plan.CanInstall) { SetInputsEnabled(true); return; }
 
             InstallProgress.Visibility = Visibility.Visible;
@@ -99,6 +100,7 @@ namespace TriangleDotaInstaller
                 InstallProgress.Visibility = Visibility.Collapsed;
                 StageText.Text = "";
                 SetInputsEnabled(true);
+                Recheck();
                 return;
             }
             InstallButton.Visibility = Visibility.Collapsed;
