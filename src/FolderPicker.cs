@@ -1,12 +1,11 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace TriangleDotaInstaller
 {
     // Folder chooser of the Vista look (IFileOpenDialog). Takes an HWND so it parents to the installer window.
-    internal static partial class FolderPicker
+    internal static class FolderPicker
     {
         /// <summary>
         /// FOS_FORCEFILESYSTEM keeps out virtual folders that SIGDN_FILESYSPATH could not turn into
