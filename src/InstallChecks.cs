@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -67,7 +68,7 @@ namespace TriangleDotaInstaller
         /// </summary>
         public bool CanInstall => TargetPath != null && Issues.All(i => i.Level != IssueLevel.Error);
 
-        public System.Collections.Generic.List<Issue> Issues { get; } = new System.Collections.Generic.List<Issue>();
+        public List<Issue> Issues { get; } = new List<Issue>();
         public void Error(string text) => Issues.Add(new Issue(IssueLevel.Error, text));
         public void Warning(string text) => Issues.Add(new Issue(IssueLevel.Warning, text));
         public void Info(string text) => Issues.Add(new Issue(IssueLevel.Info, text));
